@@ -60,13 +60,11 @@ public static class Game
 public interface Hoverable
 {
     string GetHoverText();
-    string GetHoverName();
 }
 
 public interface Interactable
 {
     bool Interact(Humanoid user, bool hold, bool alt);
-    bool UseItem(Humanoid user, ItemDrop.ItemData item);
 }
 
 public class ItemDrop : MonoBehaviour
@@ -98,7 +96,6 @@ public class EffectArea : MonoBehaviour
 {
     public enum Type
     {
-        None,
         Fire
     }
 
@@ -117,8 +114,6 @@ public class Piece : MonoBehaviour, Hoverable
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public string GetHoverText() { return m_name; }
-
-    public string GetHoverName() { return m_name; }
 
     public class Requirement
     {
@@ -180,7 +175,6 @@ public class MessageHud : MonoBehaviour
 {
     public enum MessageType
     {
-        TopLeft,
         Center
     }
 }
