@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using UnityEngine;
 using Xunit;
 
@@ -77,13 +78,11 @@ namespace SpawnWard.Tests
             string config = Path.Combine(folder, "BepInEx", "config", "SYVALIX.SpawnWard.cfg");
             string text = File.ReadAllText(config);
             foreach (string entry in new[] { "DefaultRadius = 50", "MaxRadius = 2000", "RingSeconds = 0", "ClearFogInside = true" })
-                Assert.Matches(@"\[General\][\s\S]*## .+\n" + Regex(entry), text);
+                Assert.Matches(@"\[General\][\s\S]*## .+\n" + Regex.Escape(entry), text);
             File.WriteAllText(config, text.Replace("DefaultRadius = 50", "DefaultRadius = 75"));
             Assert.Contains("ring: 75 m", RunExample(folder, "place 0 0\nring\n"));
             Directory.Delete(folder, true);
         }
-
-        private static string Regex(string text) { return System.Text.RegularExpressions.Regex.Escape(text); }
 
         [Fact]
         public void PieceIsTheGameWardInTheHammerWithoutItsAreaAndWithItsOwnParts()
