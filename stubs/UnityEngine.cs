@@ -237,8 +237,7 @@ namespace UnityEngine
 
     public class Material : Object
     {
-        public Material(Shader shader) { this.shader = shader; }
-        public Shader shader { get; }
+        public Material(Shader shader) { }
     }
 
     public struct RaycastHit
@@ -324,9 +323,7 @@ namespace UnityEngine
 
     public struct Color
     {
-        public float r, g, b, a;
-
-        public Color(float r, float g, float b, float a) { this.r = r; this.g = g; this.b = b; this.a = a; }
+        public Color(float r, float g, float b, float a) { }
     }
 
     public static class Mathf
