@@ -29,6 +29,7 @@ namespace SpawnWard
         private LineRenderer _ring;
         private float _ringUntil;
         private float _lastRingRadius = -1f;
+        private Vector3 _lastRingCenter;
         private SphereCollider _mistZone;
 
         private void Awake()
@@ -47,7 +48,7 @@ namespace SpawnWard
         private void OnDestroy()
         {
             Active.Remove(this);
-            if (_ring != null) Destroy(_ring.gameObject);
+            if (_ring != null) { Destroy(_ring.material); Destroy(_ring.gameObject); }
         }
 
         private void Update()
@@ -200,7 +201,7 @@ namespace SpawnWard
             go.transform.SetParent(transform, false);
             _ring = go.AddComponent<LineRenderer>();
             // The ring uses world space, so its points stay put in the world; UpdateRing redraws
-            // them only when the radius changes.
+            // them when the radius changes or the ward moves.
             _ring.useWorldSpace = true;
             _ring.loop = true;
             _ring.startWidth = 0.5f;
@@ -227,11 +228,12 @@ namespace SpawnWard
             if (_ring.enabled != show) _ring.enabled = show;
             if (!show) return;
             float r = GetRadius();
-            // Points are rebuilt only when the radius changes by 0.01 or more, not every frame.
-            if (Mathf.Abs(r - _lastRingRadius) < 0.01f) return;
-            _lastRingRadius = r;
             // The ring is lifted 0.35 m so it is not hidden in the surface at the ward's base.
             Vector3 c = transform.position + Vector3.up * 0.35f;
+            // Points are rebuilt only when the radius changes by 0.01 or more or the ward moves, not every frame.
+            if (Mathf.Abs(r - _lastRingRadius) < 0.01f && c == _lastRingCenter) return;
+            _lastRingRadius = r;
+            _lastRingCenter = c;
             int n = _ring.positionCount;
             for (int i = 0; i < n; i++)
             {
