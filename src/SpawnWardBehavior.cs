@@ -134,11 +134,11 @@ namespace SpawnWard
             // Hovering restarts the ring timer, so the ring stays visible while the player looks
             // at the ward.
             PulseRing();
-            return Localization.instance.Localize("$piece_spawnward") + " (" + Mathf.RoundToInt(GetRadius()) + " м)\n"
+            return Localization.instance.Localize(SpawnWardPlugin.NameToken) + " (" + Mathf.RoundToInt(GetRadius()) + " м)\n"
                 + "[<color=yellow><b>$KEY_Use</b></color>] радиус больше   [<color=yellow><b>Shift+$KEY_Use</b></color>] радиус меньше";
         }
 
-        public string GetHoverName() { return Localization.instance.Localize("$piece_spawnward"); }
+        public string GetHoverName() { return Localization.instance.Localize(SpawnWardPlugin.NameToken); }
 
         public float GetRadius() { return _radius < 0f ? SpawnWardPlugin.DefaultRadius.Value : _radius; }
 
@@ -152,7 +152,7 @@ namespace SpawnWard
                 Player p = Player.m_localPlayer;
                 if (p != null)
                     p.Message(MessageHud.MessageType.Center,
-                        Localization.instance.Localize("$piece_spawnward") + ": " + Mathf.RoundToInt(_radius) + " м");
+                        Localization.instance.Localize(SpawnWardPlugin.NameToken) + ": " + Mathf.RoundToInt(_radius) + " м");
             }
             PulseRing();
         }
