@@ -20,8 +20,8 @@ namespace SpawnWard
         private static readonly int[] Presets = { 10, 25, 50, 100, 200, 300, 500, 1000 };
 
         /// <summary>
-        /// While the radius is -1, the static checks skip this ward, and GetRadius reports
-        /// DefaultRadius instead.
+        /// While the radius is -1, BlocksPoint and IsPlayerInsideAny skip this ward, SuppressEmitter
+        /// counts it as 29 m, and GetRadius reports DefaultRadius instead.
         /// </summary>
         private float _radius = -1f;            // -1 = ZDO еще не читался
         private ZNetView _znv;
